@@ -116,11 +116,13 @@ namespace IO
                 // Relative to the executable's folder, not the current directory.
                 textureTest.OpenDialog.InitialDirectory = Path.Combine(Application.StartupPath,"textures");
                 textureTest.OpenDialog.Filter = "TextureImage File |*.bmp;*.gif;*.jpeg;*.jpg;*.png;*.tif;*.tiff;*.tga;*.dds;*.hdr;*.exr";
+                SubIdle += textureTest.Render;
                 // Only show this dialog if the user didn't cancel out of it
                 if (textureTest.ShowDialog(this) == DialogResult.OK)
                 {
                     textureImageFile = textureTest.OpenDialog.FileName;
                 }
+                SubIdle -= textureTest.Render;
             }
         }
 
@@ -134,8 +136,10 @@ namespace IO
                 textureTest.OpenDialog.AddExtension = true;
                 textureTest.OpenDialog.InitialDirectory = Path.Combine(Application.StartupPath, "normalmaps");
                 textureTest.OpenDialog.Filter = "NormalMap File |*.bmp;*.gif;*.jpeg;*.jpg;*.png;*.tif;*.tiff;*.tga;*.dds;*.hdr;*.exr";
+                SubIdle += textureTest.Render;
                 // The result is ignored, so the chosen file is not kept.
                 textureTest.ShowDialog(this);
+                SubIdle -= textureTest.Render;
             }
         }
 
@@ -150,8 +154,10 @@ namespace IO
                 mqoTest.OpenDialog.InitialDirectory = Path.Combine(Application.StartupPath, "meshes");
                 mqoTest.OpenDialog.Filter = "Metasequpoa File |*.mqo";
 
+                SubIdle += mqoTest.Render;
                 // The chosen model is not kept either.
                 mqoTest.ShowDialog(this);
+                SubIdle -= mqoTest.Render;
             }
         }
 

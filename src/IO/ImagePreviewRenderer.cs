@@ -422,7 +422,7 @@ namespace IO
                 new VertexElement(
                    0,36, 
                    declType, declMethod,
-                   Microsoft.DirectX.Direct3D.DeclarationUsage.Binormal,
+                   Microsoft.DirectX.Direct3D.DeclarationUsage.BiNormal,
                    0),
                 VertexElement.VertexDeclarationEnd
             };

@@ -456,10 +456,9 @@ namespace Metasequoia
                 // スムージング角度
                 if (afs.CheckCommand("facet", 1))
                 {
-                    // float.Parse uses the current culture, so a file written with a period
-                    // decimal separator may fail to parse or give a different value under a
-                    // culture that uses a comma.
-                    obj.Facet = float.Parse(afs.GetString(1));
+                    // The file always writes a period decimal separator, so the value is parsed
+                    // culture-invariantly.
+                    obj.Facet = afs.ToFloat(1);
                     continue;
                 }
 

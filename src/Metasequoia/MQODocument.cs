@@ -111,11 +111,11 @@ namespace Metasequoia
 		}
 
 		/// <summary>
-		/// Uses the current culture, so a comma decimal locale may reject a dot.
+		/// MQO files always write a '.' decimal point, so the number is read culture-invariantly.
 		/// </summary>
 		public float ToFloat(int index)
 		{
-			return float.Parse(scan[index]);
+			return float.Parse(scan[index], System.Globalization.CultureInfo.InvariantCulture);
 		}
 
 		public int ToInt(int index)
@@ -255,6 +255,13 @@ namespace Metasequoia
 			}
 		}
 
+	}
+
+	public struct MQColor
+	{
+		public float red;
+		public float green;
+		public float blue;
 	}
 
 	public struct MQCoordinate

@@ -103,4 +103,26 @@ namespace CustomControls.OS
             return this.x + ":" + this.y + ":" + this.cx + ":" + this.cy + ":" + ((SWP_Flags)this.flags).ToString();
         }
     }
+
+    /// <summary>
+    /// WM_NOTIFY の lParam が指す NMHDR。code は符号なしで読む (CDN_* と比べるため)。
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct NMHDR
+    {
+        public IntPtr hwndFrom;
+        public IntPtr idFrom;
+        public uint code;
+    }
+
+    /// <summary>
+    /// コモンダイアログの CDN_* 通知で WM_NOTIFY の lParam が指す構造体。
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct OFNOTIFY
+    {
+        public NMHDR hdr;
+        public IntPtr lpOFN;
+        public IntPtr pszFile;
+    }
 }
