@@ -14,7 +14,7 @@ namespace Microsoft.DirectX.Direct3D
     public enum SwapEffect { Discard = 1 }
     public enum DepthFormat { D16 = 80, D24X8 = 77 }
     public enum PresentInterval { Default = 0 }
-    public enum MultiSampleType { None = 0, NonMaskable, TwoSamples, ThreeSamples, FourSamples, FiveSamples, SixSamples, SevenSamples, EightSamples }
+    public enum MultiSampleType { None = 0, EightSamples = 8 }
     public enum Format
     {
         Unknown = 0, R8G8B8 = 20, A8R8G8B8 = 21, X8R8G8B8 = 22, R5G6B5 = 23, X1R5G5B5 = 24,

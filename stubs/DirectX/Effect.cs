@@ -22,12 +22,9 @@ namespace Microsoft.DirectX.Direct3D
 
     public class EffectHandle
     {
-        internal EffectHandle(string name)
+        internal EffectHandle()
         {
-            Name = name;
         }
-
-        internal string Name { get; private set; }
     }
 
     public class Effect : IDisposable
@@ -72,7 +69,7 @@ namespace Microsoft.DirectX.Direct3D
         public EffectHandle GetTechnique(string name)
         {
             if (!techniques.Contains(name)) throw new ArgumentException("No technique " + name + " in the effect.");
-            return new EffectHandle(name);
+            return new EffectHandle();
         }
 
         private void CheckParameter(string name)
