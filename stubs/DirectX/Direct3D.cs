@@ -1,10 +1,13 @@
 // Stand-in for Managed DirectX's Direct3D device (Microsoft.DirectX.Direct3D), which needs Windows
 // and a graphics card. It draws nothing; only the members that the project calls are here.
-// TextureLoader is real: it reads the image's size and format with System.Drawing.
+// TextureLoader is real: it reads the image's size and format with System.Drawing, and those of
+// TGA, DDS and Radiance HDR files, which System.Drawing can't read, from their headers.
 using System;
 using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.IO;
+using System.Text;
 
 namespace Microsoft.DirectX.Direct3D
 {
@@ -18,7 +21,8 @@ namespace Microsoft.DirectX.Direct3D
     public enum Format
     {
         Unknown = 0, R8G8B8 = 20, A8R8G8B8 = 21, X8R8G8B8 = 22, R5G6B5 = 23, X1R5G5B5 = 24,
-        A1R5G5B5 = 25, A16B16G16R16 = 36, P8 = 41, L16 = 81
+        A1R5G5B5 = 25, A16B16G16R16 = 36, P8 = 41, L8 = 50, L16 = 81, A32B32G32R32F = 116,
+        Dxt1 = 0x31545844, Dxt2 = 0x32545844, Dxt3 = 0x33545844, Dxt4 = 0x34545844, Dxt5 = 0x35545844
     }
     [Flags]
     public enum ClearFlags { Target = 1, ZBuffer = 2 }
@@ -226,10 +230,24 @@ namespace Microsoft.DirectX.Direct3D
 
     public static class TextureLoader
     {
-        /// <summary>Throws for a file that System.Drawing can't read.</summary>
+        /// <summary>Throws for a file that neither System.Drawing nor the TGA, DDS and HDR headers can read.</summary>
         public static ImageInformation ImageInformationFromFile(string srcFile)
         {
-            using (Image image = Image.FromFile(srcFile))
+            Image image;
+            try
+            {
+                image = Image.FromFile(srcFile);
+            }
+            catch (OutOfMemoryException)
+            {
+                ImageInformation header;
+                if (ReadHeader(File.ReadAllBytes(srcFile), out header))
+                {
+                    return header;
+                }
+                throw;
+            }
+            using (image)
             {
                 ImageInformation info = new ImageInformation();
                 info.Width = image.Width;
@@ -243,6 +261,81 @@ namespace Microsoft.DirectX.Direct3D
         {
             ImageInformationFromFile(srcFile);
             return new Texture();
+        }
+
+        private static bool ReadHeader(byte[] data, out ImageInformation info)
+        {
+            info = new ImageInformation();
+            string text = Encoding.ASCII.GetString(data);
+            if (text.StartsWith("DDS "))
+            {
+                if (data.Length < 128)
+                {
+                    return false;
+                }
+                info.Height = BitConverter.ToInt32(data, 12);
+                info.Width = BitConverter.ToInt32(data, 16);
+                switch (text.Substring(84, 4))
+                {
+                    case "DXT1": case "DXT2": case "DXT3": case "DXT4": case "DXT5":
+                        info.Format = (Format)BitConverter.ToInt32(data, 84);
+                        return true;
+                }
+                switch (BitConverter.ToInt32(data, 88))
+                {
+                    case 32:
+                        info.Format = (data[80] & 0x1) != 0 ? Format.A8R8G8B8 : Format.X8R8G8B8;
+                        return true;
+                    case 24:
+                        info.Format = Format.R8G8B8;
+                        return true;
+                }
+                return false;
+            }
+            if (text.StartsWith("#?"))
+            {
+                // header lines up to the empty line, then "-Y height +X width"
+                int end = text.IndexOf("\n\n");
+                string[] size = end < 0 ? new string[0] : text.Substring(end + 2).Split('\n')[0].Split(' ');
+                info.Format = Format.A32B32G32R32F;
+                return size.Length == 4 && size[0] == "-Y" && size[2] == "+X"
+                    && int.TryParse(size[1], out info.Height) && int.TryParse(size[3], out info.Width);
+            }
+            // TGA has no signature: the 18-byte header must hold an uncompressed image that the file holds
+            if (data.Length < 18)
+            {
+                return false;
+            }
+            info.Width = BitConverter.ToUInt16(data, 12);
+            info.Height = BitConverter.ToUInt16(data, 14);
+            int bits = data[16];
+            int colorMap = data[1] == 1 ? BitConverter.ToUInt16(data, 5) * ((data[7] + 7) / 8) : 0;
+            if (data[2] == 1 && bits == 8)
+            {
+                info.Format = Format.P8;
+            }
+            else if (data[2] == 3 && bits == 8)
+            {
+                info.Format = Format.L8;
+            }
+            else if (data[2] == 2 && bits == 16)
+            {
+                info.Format = Format.A1R5G5B5;
+            }
+            else if (data[2] == 2 && bits == 24)
+            {
+                info.Format = Format.R8G8B8;
+            }
+            else if (data[2] == 2 && bits == 32)
+            {
+                info.Format = Format.A8R8G8B8;
+            }
+            else
+            {
+                return false;
+            }
+            return info.Width > 0 && info.Height > 0
+                && data.Length >= 18 + data[0] + colorMap + info.Width * info.Height * bits / 8;
         }
 
         private static Format ToFormat(PixelFormat pixelFormat)

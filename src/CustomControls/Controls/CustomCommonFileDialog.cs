@@ -80,6 +80,8 @@ namespace CustomControls.Controls {
       OnDialogOpening();
       try {
         using( DialogWindow watcher = new DialogWindow( this ) ) {
+          // Vista 形式のダイアログにはフックの子ダイアログも CDN_* 通知もないので、Explorer 形式で開く。
+          openDialog.AutoUpgradeEnabled = false;
           return openDialog.ShowDialog( owner );
         }
       } finally {

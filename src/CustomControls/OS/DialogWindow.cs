@@ -13,7 +13,8 @@ namespace CustomControls.OS {
     private Timer timer = new Timer();
 
     /// <summary>
-    /// ダイアログの表示中はモーダルループがタイマーを回すので、その間にダイアログを探す。
+    /// ダイアログの表示中はモーダルループがタイマーを回すので、その間にダイアログを探し、
+    /// 見つけた後は Application.Idle を起こし続ける。
     /// </summary>
     public DialogWindow( CustomCommonFileDialog owner ) {
       this.owner = owner;
@@ -24,8 +25,13 @@ namespace CustomControls.OS {
 
     /// <summary>
     /// Explorer 形式のダイアログは、フックのための子ダイアログ (#32770) を持ち、CDN_* 通知はそこへ届く。
+    /// GetOpenFileName のモーダルループは Application.Idle を起こさないので、プレビューの描画のために代わりに起こす。
     /// </summary>
     private void timer_Tick( object sender, EventArgs e ) {
+      if( Handle != IntPtr.Zero ) {
+        Application.RaiseIdle( EventArgs.Empty );
+        return;
+      }
       IntPtr hDialog = NativeMethods.GetActiveWindow();
       if( hDialog == IntPtr.Zero ) {
         return;
@@ -34,7 +40,6 @@ namespace CustomControls.OS {
       if( hHook == IntPtr.Zero ) {
         return;
       }
-      timer.Stop();
       AssignHandle( hHook );
       owner.Attach( hDialog );
     }
