@@ -51,6 +51,9 @@ namespace IO.Tests
         /// </summary>
         static void ShowAndSelect(Open3DFileDialog dialog, Action check, params string[] paths)
         {
+            // Mono's dialog opens in the folder used last and makes thumbnails of its images on a
+            // thread that can deadlock with closing it, so it opens here, where there are none.
+            dialog.OpenDialog.InitialDirectory = AppDomain.CurrentDomain.BaseDirectory;
             Exception failure = null;
             Timer timer = new Timer();
             timer.Interval = 50;
