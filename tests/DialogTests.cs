@@ -149,6 +149,35 @@ namespace IO.Tests
         }
 
         [Fact]
+        public void RenderersWhoseEffectFailedStillTerminate()
+        {
+            // The test host runs where there is no 3DDialog.fxo, so each renderer shows why the
+            // effect failed; the timer closes that message.
+            Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "3DDialog.fxo")));
+            Timer timer = new Timer();
+            timer.Interval = 50;
+            timer.Tick += delegate
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+                {
+                    form.DialogResult = DialogResult.OK;
+                }
+            };
+            timer.Start();
+            using (Control control = new Control())
+            {
+                ImagePreviewRenderer image = new ImagePreviewRenderer();
+                image.InitializeGraphics(control);
+                image.TerminateGraphics();
+                ModelPreviewRenderer model = new ModelPreviewRenderer();
+                model.InitializeGraphics(control);
+                model.TerminateGraphics();
+                Assert.False(image.isAvailable() || model.isAvailable());
+            }
+            timer.Dispose();
+        }
+
+        [Fact]
         public void UnreadableFilesLeaveThePreviewEmpty() { RunApart("Unreadable"); }
 
         static void Unreadable()

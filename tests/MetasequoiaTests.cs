@@ -97,6 +97,30 @@ namespace IO.Tests
         }
 
         [Fact]
+        public void UnknownChunksBinaryIsSkippedByItsBracketedLength()
+        {
+            // Skip seeks the stream, which the reader has read ahead of it, so the data begins at
+            // byte 4096, where a whole number of its buffers end. One vertex (40.5, 0, 0) holds a
+            // quote byte, which would swallow the closing brace if too few bytes were skipped.
+            string head = "Metasequoia Document\nFormat Text Ver 1.0\n\nBVertex 1 {\n";
+            string vector = "\tVector 1 [12]\n";
+            MemoryStream file = new MemoryStream();
+            byte[] text = Encoding.UTF8.GetBytes(head + new string('\n', 4096 - head.Length - vector.Length) + vector);
+            file.Write(text, 0, text.Length);
+            file.Write(System.BitConverter.GetBytes(40.5f), 0, 4);
+            file.Write(new byte[8], 0, 8);
+            byte[] rest = Encoding.UTF8.GetBytes("}\n" + Model.Substring(Model.IndexOf("Scene")));
+            file.Write(rest, 0, rest.Length);
+            file.Position = 0;
+
+            MQDocument doc = new MQDocument();
+            doc.Load(file);
+
+            Assert.Equal(2, doc.GetMaterialCount());
+            Assert.Equal("obj1", doc.GetObject(0).Name);
+        }
+
+        [Fact]
         public void NumbersReadTheSameUnderACommaCulture()
         {
             CultureInfo saved = Thread.CurrentThread.CurrentCulture;

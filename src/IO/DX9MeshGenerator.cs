@@ -46,7 +46,8 @@ namespace IO
                         {
                             stm.Write(m.getNormal(i, j));
                         }
-                        if ((vf & VertexFlag.UVx1) != 0)
+                        // One coordinate for each UV set the low three bits declare.
+                        for (int k = 0; k < (int)(vf & VertexFlag.UVMask); k++)
                         {
                             stm.Write(m.getTextureCoord(i, j));
                         }

@@ -223,8 +223,11 @@ namespace IO
                 device.DeviceResizing -= new CancelEventHandler(this.OnDeviceResizing);
                 device.Dispose();
                 device = null;
-                effect.Dispose();
-                effect = null;
+                if (effect != null)
+                {
+                    effect.Dispose();
+                    effect = null;
+                }
             }
         }
 
@@ -475,7 +478,7 @@ namespace IO
             device.VertexFormat = CustomVertex.TransformedColored.Format;
             // Drawn first in screen space at z = 1, which passes against the depth cleared to 1.0,
             // so the box drawn afterwards covers it.
-            device.DrawIndexedUserPrimitives(PrimitiveType.TriangleList, 0, 6, 2, backgroundIndices, true, backgroundVertices);
+            device.DrawIndexedUserPrimitives(PrimitiveType.TriangleList, 0, 4, 2, backgroundIndices, true, backgroundVertices);
 
             long frequency;
             QueryPerformanceFrequency(out frequency);

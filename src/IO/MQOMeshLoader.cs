@@ -69,15 +69,14 @@ namespace IO
 		}
 
 		/// <summary>
-		/// The same face normal for every apex; apexNo is not used. The cross product of two unit
-		/// edges is unit length only when those edges are at right angles.
+		/// The same unit face normal for every apex; apexNo is not used.
 		/// </summary>
 		public Vector3 getNormal(int faceNo, int apexNo)
 		{
 			int[] face = faces[faceNo];
 			Vector3 p1 = Vector3.Normalize(points[face[1]] - points[face[0]]);
 			Vector3 p2 = Vector3.Normalize(points[face[2]] - points[face[0]]);
-			return Vector3.Cross(p1, p2);
+			return Vector3.Normalize(Vector3.Cross(p1, p2));
 		}
 
 		public Vector3 getTangent(int faceNo, int apexNo)
@@ -236,14 +235,15 @@ namespace IO
 					for (int i = 0; i < vertices.Length; i++) vertices[i] = face.GetFacePointArray()[i] + offsetIndex;
 					faces.Add(vertices);		// 面数分
 					MQCoordinate[] uvs = face.GetUVArray();
-					// When a face has no UV array, faceUVs falls behind faces and getTextureCoord
-					// gets out of step.
+					// A face with no UV array gets zero coordinates, so faceUVs stays in step with
+					// faces.
 					if (uvs != null)
 					{
 						Vector2[] vecUVs = new Vector2[uvs.Length];
 						for (int i = 0; i < uvs.Length; i++) vecUVs[i] = new Vector2(uvs[i].U, uvs[i].V);
 						faceUVs.Add(vecUVs);	// 頂点数分
 					}
+					else faceUVs.Add(new Vector2[vertices.Length]);
 					// Set per face, so the facet of the last object read wins for the whole model.
 					smoothingAngle = obj.Facet / 180f * (float) Math.PI;
 					int materialIndex = face.MaterialIndex;	// マテリアル番号

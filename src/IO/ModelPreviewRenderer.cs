@@ -125,8 +125,10 @@ namespace IO {
         device.DeviceResizing -= new System.ComponentModel.CancelEventHandler( this.OnDeviceResizing );
         device.Dispose();
         device = null;
-        effect.Dispose();
-        effect = null;
+        if( effect != null ) {
+          effect.Dispose();
+          effect = null;
+        }
       }
     }
     /// <summary>
@@ -278,7 +280,7 @@ namespace IO {
       // Drawn first with depth cleared to 1.0, so LessEqual lets the background at depth 1 pass
       // and the model draws over it.
       device.DrawIndexedUserPrimitives( PrimitiveType.TriangleList,
-                                        0, 6, 2,
+                                        0, 4, 2,
                                         backgroundIndices,
                                         true,
                                         backgroundVertices );

@@ -475,9 +475,8 @@ namespace Metasequoia
         /// </summary>
         bool IgnoreBinary(int string_count)
         {
-            // The length token sits just before the closing bracket: with string_count = n - 2 it
-            // is token n - 2, between "[" and "]".
-            long length = afs.ToInt(string_count - 2);
+            // The callers pass n - 2, the index of the length token between "[" and "]".
+            long length = afs.ToInt(string_count);
             afs.Skip(length);
 
             return (true);
@@ -648,6 +647,7 @@ namespace Metasequoia
         /// <param name="fileName">読み取り元ファイル名</param>
         public void Load(string fileName)
         {
+            this.m_name = fileName;
             // FileShare.Read lets other readers open the file while it is loading but blocks
             // writers.
             using (FileStream stream = new FileStream(
@@ -677,7 +677,6 @@ namespace Metasequoia
         /// </summary>
 		public string Name
 		{
-			// m_name is only ever set to an empty string here, so this gives an empty name.
 			get { return System.IO.Path.GetFileName(m_name); }
 		}
 

@@ -443,12 +443,12 @@ namespace Metasequoia
 			switch (this.mirrorAxis)
 			{
 				case 0:
-					return new MQVertext(-v.X, v.Y, v.Z);
+					return new MQVertext(-v.X, v.Y, v.Z) { Color = v.Color };
 				case 1:
-					return new MQVertext(v.X, -v.Y, v.Z);
+					return new MQVertext(v.X, -v.Y, v.Z) { Color = v.Color };
 				// Any axis other than 0 or 1 mirrors in Z.
 				default:
-					return new MQVertext(v.X, v.Y, -v.Z);
+					return new MQVertext(v.X, v.Y, -v.Z) { Color = v.Color };
 			}
 		}
 
