@@ -406,7 +406,7 @@ namespace IO
             // Offsets 0, 12, 24 and 36 are steps of one Float3 (12 bytes) and must follow the
             // field order of VertexTNB: Position, Tangent, Normal, Binormal, a 48-byte stride.
             // Reordering the struct breaks this declaration.
-            VertexElement[] Elements = new VertexElement[] {
+            VertexElement[] elements = new VertexElement[] {
                 new VertexElement(
                    0,0, 
                    declType, declMethod,
@@ -432,7 +432,7 @@ namespace IO
 
             Mesh mesh = new Mesh(
                 vertices.Length / 3, vertices.Length, MeshFlags.Managed,
-                Elements,
+                elements,
                 device);
 
             VertexBuffer vb = mesh.VertexBuffer;
@@ -487,11 +487,10 @@ namespace IO
             double sec = ((double)counter) / ((double)frequency);
             // Spin angle is seconds times 0.2 rad, so one full turn takes about 31 s; the counter
             // is time since boot, so the starting angle is arbitrary. The fixed tilt of -0.15π is
-            // -27°. Despite its name, pM is the world rotation here, and wM below is the
-            // perspective projection.
-            Matrix pM = Matrix.RotationY((float)sec * 0.2f) * Matrix.RotationX(-(float)Math.PI * 0.15f);
+            // -27°.
+            Matrix wM = Matrix.RotationY((float)sec * 0.2f) * Matrix.RotationX(-(float)Math.PI * 0.15f);
             Matrix vM = Matrix.Translation(0f, -1.0f, 20.0f);
-            Matrix wM = Matrix.PerspectiveFovLH(Geometry.DegreeToRadian(30f),
+            Matrix pM = Matrix.PerspectiveFovLH(Geometry.DegreeToRadian(30f),
                 (float)presentParameters.BackBufferWidth / presentParameters.BackBufferHeight, 0.01f, 50f);
 
             effect.Technique = effect.GetTechnique("GradientNormalMapping");
@@ -521,12 +520,12 @@ namespace IO
             // A negative scale reverses triangle winding, so the mirrored copy culls clockwise and
             // the upright copy culls counter-clockwise.
             device.RenderState.CullMode = Cull.Clockwise;
-            drawMesh(boxMesh, Matrix.Translation(0f, -vScale.Y, 0f) * pM, vM, wM);
+            drawMesh(boxMesh, Matrix.Translation(0f, -vScale.Y, 0f) * wM, vM, pM);
 
             effect.SetValue("vScale", vScale);
             effect.SetValue("pGradient", new Vector4(-1, 1, 1, 1));
             device.RenderState.CullMode = Cull.CounterClockwise;
-            drawMesh(boxMesh, Matrix.Translation(0f, vScale.Y, 0f) * pM, vM, wM);
+            drawMesh(boxMesh, Matrix.Translation(0f, vScale.Y, 0f) * wM, vM, pM);
 
             if (!String.IsNullOrEmpty(usage))
             {

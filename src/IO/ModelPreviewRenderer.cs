@@ -293,7 +293,7 @@ namespace IO {
       double t = (double)pc / fr;
       Matrix wM = Matrix.RotationY( (float)t * 0.20f ) * Matrix.RotationX( Geometry.DegreeToRadian( -27.0f ) );
       // The model sits 32 units ahead and 1 unit down, inside the 0.01–50 depth range.
-      Matrix wvM = Matrix.Translation( 0, -1.0f, 32 );
+      Matrix vM = Matrix.Translation( 0, -1.0f, 32 );
       Matrix pM = Matrix.PerspectiveFovLH( Geometry.DegreeToRadian( 20.0f ), (float)presentParameters.BackBufferWidth / (float)presentParameters.BackBufferHeight, 0.01f, 50 );  // FOV, アスペクト比, Near, Far
 
       effect.SetValue( "vLightWS", new Vector4( 0, 0, -1024, 0 ) );
@@ -310,13 +310,13 @@ namespace IO {
       if( mesh != null ) {
         // The reflection sits mScale.Y * s below the centre and the upright model the same
         // distance above. Example: mScale.Y 1.2 and s 3 give offsets of -3.6 and +3.6.
-        drawMesh( mesh, Matrix.Translation( 0, -mScale.Y * s, 0 ) * wM, wvM, pM );
+        drawMesh( mesh, Matrix.Translation( 0, -mScale.Y * s, 0 ) * wM, vM, pM );
       }
       device.RenderState.CullMode = Cull.CounterClockwise;
       effect.SetValue( "pGradient", new Vector4( 1, 1, 1, 1 ) );
       effect.SetValue( "vScale", new Vector4( s, s, s, 1 ) );
       if( mesh != null ) {
-        drawMesh( mesh, Matrix.Translation( 0, mScale.Y * s, 0 ) * wM, wvM, pM );
+        drawMesh( mesh, Matrix.Translation( 0, mScale.Y * s, 0 ) * wM, vM, pM );
       }
 
       if( !string.IsNullOrEmpty( usage ) ) {
@@ -329,13 +329,13 @@ namespace IO {
       try {
         device.Present();
       } catch( DeviceLostException ) {
-        int z;
+        int error;
         // For one code the device is reset with the saved parameters. For the other the device
         // stays lost, so the thread waits 20 ms and the next frame tries again.
-        if( !device.CheckCooperativeLevel( out z ) ) {
-          if( z == -2005530519 ) {
+        if( !device.CheckCooperativeLevel( out error ) ) {
+          if( error == -2005530519 ) {
             device.Reset( new PresentParameters[]{ presentParameters } );
-          } else if( z == -2005530520 ) {
+          } else if( error == -2005530520 ) {
             Thread.Sleep( 20 );
           }
         }

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 namespace Metasequoia
 {
 	/// <summary>
-	/// MQ 文档クラス
+	/// MQ ドキュメントクラス
 	/// </summary>
 	public class MQDocument
 	{
@@ -473,10 +473,10 @@ namespace Metasequoia
         /// バイナリ文字列を読み飛ばす
         /// <exception cref="Metasequoia.EndOfFileException"></exception>
         /// </summary>
-        bool IgnoreBinary(int string_count)
+        bool IgnoreBinary(int lengthIndex)
         {
             // The callers pass n - 2, the index of the length token between "[" and "]".
-            long length = afs.ToInt(string_count);
+            long length = afs.ToInt(lengthIndex);
             afs.Skip(length);
 
             return (true);

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-#region WidowsAPI定数パラメタ （アンマネージ環境）
+#region WindowsAPI定数パラメタ （アンマネージ環境）
 
 namespace CustomControls.OS {
   #region OS定数 - Open/Save
