@@ -18,11 +18,9 @@ namespace IO
         /// </summary>
         public Microsoft.DirectX.Direct3D.Mesh generateMesh(Microsoft.DirectX.Direct3D.Device device,IMeshLoader m, bool bComputeNormal, bool bComputeTangent)
         {
-            Microsoft.DirectX.Direct3D.Mesh mesh = null;
-
             DX9MultiVertex mv = new DX9MultiVertex(m.getIdealVertexFormat());
 
-            mesh = new Mesh(m.getTriangleCount(), m.getSeparatedVertexCount(), MeshFlags.Use32Bit, mv.getElms(), device);
+            Microsoft.DirectX.Direct3D.Mesh mesh = new Mesh(m.getTriangleCount(), m.getSeparatedVertexCount(), MeshFlags.Use32Bit, mv.getElms(), device);
 
             Microsoft.DirectX.Direct3D.VertexBuffer vb = mesh.VertexBuffer;
             using (GraphicsStream stm = vb.Lock(0,0,0))
@@ -80,7 +78,6 @@ namespace IO
             // that share an edge count as neighbours.
             int[] pmap = new int[m.getSeparatedVertexCount()];
 
-            int ptrIndex = 0;
             int pCount = 0;
             for (int i=0;i<m.getFaceCount();i++)
             {
@@ -95,7 +92,7 @@ namespace IO
 
             // Three entries per triangle, one per edge. Each holds the neighbouring triangle's
             // index, or -1 on an open edge.
-            int[] adj = mesh.ConvertPointRepsToAdjacency(pmap); ;
+            int[] adj = mesh.ConvertPointRepsToAdjacency(pmap);
 
             List<Vector3> faceNormal = new List<Vector3>();
 

@@ -64,7 +64,7 @@ namespace IO
                         sb.Append(" x ");
                         sb.Append(info.Height);
                         sb.Append(" , ");
-                        sb.Append(info.Format.ToString());
+                        sb.Append(info.Format);
                         Usage = sb.ToString();
                         g_baseTexture = TextureLoader.FromFile(device, textureImageFile);
                         aspect = new System.Drawing.Size(info.Width, info.Height);
@@ -143,7 +143,7 @@ namespace IO
         /// </summary>
         public bool isAvailable()
         {
-            return (device == null || device.Disposed) ? false : true;
+            return device != null && !device.Disposed;
         }
 
         public void InitializeGraphics(Control control)
@@ -484,7 +484,7 @@ namespace IO
             QueryPerformanceFrequency(out frequency);
             long counter;
             QueryPerformanceCounter(out counter);
-            double sec = ((double)counter) / ((double)frequency);
+            double sec = (double)counter / frequency;
             // Spin angle is seconds times 0.2 rad, so one full turn takes about 31 s; the counter
             // is time since boot, so the starting angle is arbitrary. The fixed tilt of -0.15π is
             // -27°.
@@ -567,8 +567,7 @@ namespace IO
             effect.SetValue("mW", wM);
             effect.SetValue("mWV", wM * vM);
             effect.SetValue("mWVP", wM * vM * pM);
-            int numPasses = 1;
-            numPasses = effect.Begin(0);
+            int numPasses = effect.Begin(0);
             for (int i = 0; i < numPasses; ++i)
             {
                 effect.BeginPass(i);

@@ -235,14 +235,12 @@ namespace IO {
         // Missing files are skipped and that material draws untextured.
         if( ( !string.IsNullOrEmpty( m.TextureName ) ) && File.Exists( m.TextureName ) ) {
           if( !g_baseTextures.ContainsKey( m.TextureName ) ) {
-            Texture theTexture = TextureLoader.FromFile( device, m.TextureName );
-            g_baseTextures.Add( m.TextureName, theTexture );
+            g_baseTextures.Add( m.TextureName, TextureLoader.FromFile( device, m.TextureName ) );
           }
         }
         if( ( !string.IsNullOrEmpty( m.BumpName ) ) && File.Exists( m.BumpName ) ) {
           if( !g_nmhTextures.ContainsKey( m.BumpName ) ) {
-            Texture theTexture = TextureLoader.FromFile( device, m.BumpName );
-            g_nmhTextures.Add( m.BumpName, theTexture );
+            g_nmhTextures.Add( m.BumpName, TextureLoader.FromFile( device, m.BumpName ) );
           }
         }
       }
@@ -294,7 +292,7 @@ namespace IO {
       Matrix wM = Matrix.RotationY( (float)t * 0.20f ) * Matrix.RotationX( Geometry.DegreeToRadian( -27.0f ) );
       // The model sits 32 units ahead and 1 unit down, inside the 0.01–50 depth range.
       Matrix vM = Matrix.Translation( 0, -1.0f, 32 );
-      Matrix pM = Matrix.PerspectiveFovLH( Geometry.DegreeToRadian( 20.0f ), (float)presentParameters.BackBufferWidth / (float)presentParameters.BackBufferHeight, 0.01f, 50 );  // FOV, アスペクト比, Near, Far
+      Matrix pM = Matrix.PerspectiveFovLH( Geometry.DegreeToRadian( 20.0f ), (float)presentParameters.BackBufferWidth / presentParameters.BackBufferHeight, 0.01f, 50 );  // FOV, アスペクト比, Near, Far
 
       effect.SetValue( "vLightWS", new Vector4( 0, 0, -1024, 0 ) );
       effect.SetValue( "vGradient", new Vector4( 0, 1, 0, 0 ) );
@@ -374,8 +372,7 @@ namespace IO {
         // give 0.25.
         effect.SetValue( "pReflect", new Vector4( m.Ambient * 0.25f + m.Emission, m.Diffuse, m.Specular, m.Power ) );  // ambient, diffuse, specular, power
 
-        int numPasses = 1;
-        numPasses = effect.Begin( FX.None );
+        int numPasses = effect.Begin( FX.None );
         for( int i = 0; i < numPasses; i++ ) {
           effect.BeginPass( i );
           effect.CommitChanges();
