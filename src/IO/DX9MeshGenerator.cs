@@ -23,7 +23,7 @@ namespace IO
             Microsoft.DirectX.Direct3D.Mesh mesh = new Mesh(m.getTriangleCount(), m.getSeparatedVertexCount(), MeshFlags.Use32Bit, mv.getElms(), device);
 
             Microsoft.DirectX.Direct3D.VertexBuffer vb = mesh.VertexBuffer;
-            using (GraphicsStream stm = vb.Lock(0,0,0))
+            using (GraphicsStream stm = vb.Lock(0,0,LockFlags.None))
             {
                 VertexFlag vf = m.getIdealVertexFormat();
 
@@ -63,7 +63,7 @@ namespace IO
             }
 
             Microsoft.DirectX.Direct3D.IndexBuffer ib = mesh.IndexBuffer;
-            GraphicsStream stm1=ib.Lock(0, 0, 0);
+            GraphicsStream stm1=ib.Lock(0, 0, LockFlags.None);
             foreach(int [] triangle in m.getSeparatedTriangles())
             {
                 for (int i = 0; i < 3; i++)

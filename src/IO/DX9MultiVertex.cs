@@ -25,7 +25,7 @@ namespace IO
             {
                 // Bits 3–5 of the flag give the blend weight count (0–7); for example, 0x10 gives
                 // 2 Float4 elements with usage indices 0 and 1.
-                int bCount = ((((int)vt) & 0x38) >> 3);
+                int bCount = (int)(vt & VertexFlag.WTMask) >> 3;
                 for (int i = 0; i < bCount; i++)
                 {
                     addElement(DeclarationType.Float4, DeclarationUsage.BlendWeight, (byte)i);
@@ -40,7 +40,7 @@ namespace IO
             if ((vt & VertexFlag.UVMask) != 0)
             {
                 // The low three bits give the number of UV sets (0–7).
-                int uvCount = ((((int)vt) & 0x7));
+                int uvCount = (int)(vt & VertexFlag.UVMask);
                 for (int i = 0; i < uvCount; i++)
                 {
                     addElement(DeclarationType.Float2, DeclarationUsage.TextureCoordinate, (byte)i);

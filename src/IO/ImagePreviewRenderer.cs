@@ -195,7 +195,7 @@ namespace IO
             device.DeviceLost += new EventHandler(this.OnLostDevice);
             device.DeviceResizing += new CancelEventHandler(this.OnDeviceResizing);
 
-            ShaderFlags flags = 0;
+            ShaderFlags flags = ShaderFlags.None;
             string outErr;
             // The compiled effect is loaded from the executable's folder; on failure the compiler
             // output is shown and setup stops.
@@ -567,7 +567,7 @@ namespace IO
             effect.SetValue("mW", wM);
             effect.SetValue("mWV", wM * vM);
             effect.SetValue("mWVP", wM * vM * pM);
-            int numPasses = effect.Begin(0);
+            int numPasses = effect.Begin(FX.None);
             for (int i = 0; i < numPasses; ++i)
             {
                 effect.BeginPass(i);

@@ -331,9 +331,9 @@ namespace IO {
         // For one code the device is reset with the saved parameters. For the other the device
         // stays lost, so the thread waits 20 ms and the next frame tries again.
         if( !device.CheckCooperativeLevel( out error ) ) {
-          if( error == -2005530519 ) {
+          if( error == unchecked( (int)0x88760869 ) ) {  // D3DERR_DEVICENOTRESET
             device.Reset( new PresentParameters[]{ presentParameters } );
-          } else if( error == -2005530520 ) {
+          } else if( error == unchecked( (int)0x88760868 ) ) {  // D3DERR_DEVICELOST
             Thread.Sleep( 20 );
           }
         }
